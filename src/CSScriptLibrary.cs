@@ -431,9 +431,22 @@ namespace CSScriptLibrary
 		private void reload_Click(object sender, System.EventArgs e)
 		{
 			// Reload without a separate AppDomain only unloads the script, because the assembly
-			// stays in the process until restart.
+			// stays in the process until restart. With one, the script's domain is unloaded and
+			// its file compiled and loaded again. Going down keeps Scripts[i] on list item i.
 			if(!separateAppDomain)
 				unload_Click(null, null);
+			else
+			{
+				for( int i=scripts.Items.Count-1; i>=0; i-- )
+					if( scripts.GetSelected(i) )
+					{
+						string path = ((Script)scripting.Scripts[i]).ScriptPath;
+						scripting.Unload( (string) scripts.Items[i] );
+						CompileAndLoadScript(path);
+					}
+				PopulateListBox();
+				SaveScriptsToFile();
+			}
 		}
 		private void unload_Click(object sender, System.EventArgs e)
 		{

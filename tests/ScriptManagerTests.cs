@@ -179,6 +179,27 @@ public class ScriptManagerTests : IDisposable
 	}
 
 	[Fact]
+	public void ReloadInSeparateDomainsCompilesTheEditedFiles()
+	{
+		ScriptManager manager = Manager(true);
+		Form editor = new Form();
+		manager.AddChild(editor, "TextEditor");
+		string r = Write("r.cs", "R", "\"viewer\""), q = Write("q.cs", "Q", "\"viewer\"");
+		Call(manager, "CompileAndLoadScript", r);
+		Call(manager, "CompileAndLoadScript", q);
+		Call(manager, "PopulateListBox");
+		Assert.Equal("", editor.Text);
+
+		Write("r.cs", "R", "\"edit\"");
+		Write("q.cs", "Q", "\"edit\"");
+		Call(manager, "selectAll_Click", null, null);
+		Call(manager, "reload_Click", null, null);
+		Assert.Equal("+R@Host+Q@Host", editor.Text);
+		Assert.Equal(new object[] {"Q", "R"}, List(manager).Items.Cast<object>());
+		Assert.Equal(q + Environment.NewLine + r + Environment.NewLine, File.ReadAllText(list));
+	}
+
+	[Fact]
 	public void NewManagerLoadsTheSavedListWithAppDir()
 	{
 		string path = Path.Combine(plugins, "Listed.cs");
