@@ -63,8 +63,7 @@ namespace CSScriptLibrary
 			if( !loaded )
 				return null;
 			scripts.Add(script);
-			if( domain != null )
-				domains[script] = domain;
+			domains[script] = domain;
 			return script;
 		}
 		/// <summary>
