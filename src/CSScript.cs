@@ -13,7 +13,7 @@ namespace CSScriptLibrary
 		#region Instance data declaration
 		protected bool separateDomain;
 		protected ArrayList scripts = new ArrayList();
-		// The AppDomain of each script, by Script, when every script gets its own domain.
+		// The AppDomain of each script, by Script; null where scripts share the host's domain.
 		protected Hashtable domains = new Hashtable();
 		#endregion
 
