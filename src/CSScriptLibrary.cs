@@ -253,13 +253,11 @@ namespace CSScriptLibrary
 			{
 				string path = ((Script)scripting.Scripts[i]).ScriptPath;
 				string startupPath = Application.StartupPath;
-                MessageBox.Show(startupPath + "\n" +path );
 				// Paths under the application folder are stored with the APPDIR token, so the list
 				// still resolves if the application moves. For example, with StartupPath "C:\App",
 				// "C:\App\s\a.cs" is written as "*appdir*\s\a.cs".
 				if(path.IndexOf(startupPath) >= 0)
                     path = path.Replace(startupPath, APPDIR);
-                MessageBox.Show(path);
 				sw.WriteLine(path);
 			}
 

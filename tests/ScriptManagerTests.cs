@@ -15,6 +15,7 @@ public class ScriptManagerTests : IDisposable
 	bool madePlugins = !Directory.Exists(plugins);
 	string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 	Form host = new Form();
+	static int answered; // message boxes that Call has answered
 
 	public ScriptManagerTests()
 	{
@@ -66,7 +67,10 @@ public class ScriptManagerTests : IDisposable
 		{
 			foreach( Form form in new ArrayList(Application.OpenForms) )
 				if( form.Modal )
+				{
 					form.DialogResult = DialogResult.OK;
+					answered++;
+				}
 		};
 		timer.Start();
 		try
@@ -211,7 +215,9 @@ public class ScriptManagerTests : IDisposable
 		Assert.Equal("Listed", script.ScriptTitle);
 
 		File.WriteAllText(list, "");
+		answered = 0;
 		Call(manager, "SaveScriptsToFile");
 		Assert.Equal("*appdir*/plugins/Listed.cs" + Environment.NewLine, File.ReadAllText(list));
+		Assert.Equal(0, answered);
 	}
 }
