@@ -411,14 +411,13 @@ namespace CSScriptLibrary
 				{
 					bool scriptLoaded = false;
 					string selectedPath = openFileDialog1.FileNames[i];
-					string path = selectedPath;
 
 					// The duplicate check ignores case, matching Windows path semantics.
 					foreach( Script script in scripting.Scripts )
 						if (selectedPath.ToLower().Equals(script.ScriptPath.ToLower()))
 							scriptLoaded = true;
 					if(!scriptLoaded)
-						path = CompileAndLoadScript(selectedPath);
+						CompileAndLoadScript(selectedPath);
 					else
 						MessageBox.Show(selectedPath + " is already on the list", "BRE");
 				}
