@@ -97,8 +97,8 @@ namespace CSScriptLibrary
 		{
 			// Removes only the first entry for the form. The break is needed because removing
 			// during foreach would otherwise invalidate the enumerator.
-			foreach( object child in parents )
-				if(((FormWithType)child).Form == ch)
+			foreach( FormWithType child in parents )
+				if(child.Form == ch)
 				{
 					parents.Remove(child);
 					break;
